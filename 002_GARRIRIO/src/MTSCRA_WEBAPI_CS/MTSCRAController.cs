@@ -4,13 +4,13 @@ using System.Web.Http;
 
 namespace GARRIRIO.WEBAPI.Controllers
 { 
-    public class MTSCRAController : ApiController, IMTSCRA
+    public class GARRIRIOController : ApiController, IMTSCRA
     {
         private MTSCRAService m_Service = new MTSCRAService();
 
         private MTSCRACommon m_MTPPSCRACommon = new MTSCRACommon();
 
-        public MTSCRAController()
+        public GARRIRIOController()
         {
             m_MTPPSCRACommon.debugMessage("MTSCRAController");
         }

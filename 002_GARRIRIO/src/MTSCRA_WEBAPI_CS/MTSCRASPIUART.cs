@@ -193,7 +193,7 @@ namespace GARRIRIO.WEBAPI
                 }
                 else
                 {
-                    for (int i = 0; i < m_spiDataReceived.Length; i++)
+                    for (int i = 0; null != m_spiDataReceived && i < m_spiDataReceived.Length; i++)
                     {
                         if (m_spiDataReceived[i] != 0xFF)
                         {
