@@ -64,8 +64,11 @@ namespace Tests
         {
             string path = Attach("USB", "Swipe" + deviceType);
             var swipe = Task.Run(() => Post("RequestCardSwipe", new { DeviceID = "Swipe" + deviceType, ConnectionType = "USB", DeviceType = deviceType, WaitTime = 10, FieldSeparator = "|" }));
-            Thread.Sleep(500);
-            File.WriteAllText(path, CARD);
+            for (int i = 0; i < 40 && !swipe.IsCompleted; i++)
+            {
+                Thread.Sleep(250); // swiped again until the open reader reads it
+                File.WriteAllText(path, CARD);
+            }
             var card = (await swipe)["CardSwipeOutput"];
             Assert.Equal("4111111111111111", (string)card["PAN"]);
             Assert.Equal("DOE/JOHN", (string)card["Name"]);

@@ -90,6 +90,7 @@ namespace MTSCRANET
                 m_Watcher.Dispose();
             m_Watcher = null;
             m_DevicePath = null;
+            m_SPIData = new byte[0];
             m_Applications = null;
             m_ARQCSent = false;
         }
@@ -183,6 +184,8 @@ namespace MTSCRANET
         {
             if (m_DeviceType == MTDeviceType.SPI)
             {
+                if (m_SPIIndex < m_SPIData.Length)
+                    return; // still handing over the last card
                 // The card data waits in the SPI buffer (01, its length, 02, the data) and the reader notifies that it has data
                 m_SPIData = new byte[] { 0x01, (byte)((card.Length + 1) >> 8), (byte)(card.Length + 1), 0x02 }.Concat(card).ToArray();
                 m_SPIIndex = 0;
