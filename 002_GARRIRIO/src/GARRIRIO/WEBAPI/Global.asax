@@ -1,0 +1,1 @@
+<%@ Application Inherits="GARRIRIO.WEBAPI.WebApiApplication" Language="C#" %>
