@@ -1,39 +1,34 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
-using GARRIRIO.WEBAPI.Host;
 using Xunit;
 
 namespace Tests
 {
-    // The self host as Program starts it on the test's PROTOCOL and BASEADDRESS.
+    // The self host as a user starts it: MTSCRAWEBAPI_Host.exe with its App.config (http, localhost:9000).
     public class SelfHostTests
     {
-        // Standard input that stays open until the test ends
-        class OpenInput : TextReader
-        {
-            public readonly ManualResetEvent Closed = new ManualResetEvent(false);
-            public override string ReadLine() { Closed.WaitOne(); return null; }
-        }
-
         [Fact]
         public void ServesGARRIRIOHostWithCors()
         {
-            var input = new OpenInput();
-            var output = new StringWriter();
-            Console.SetIn(input);
-            Console.SetOut(output);
-            var host = new Thread(() => typeof(GARRIRIOHostController).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
-            host.Start();
+            string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../003_MTSCRAWEBAPIHost/src/MTSCRAWEBAPI_Host/bin/Debug/net48"));
+            Process host = null;
+            for (int attempt = 0; attempt < 3 && host == null; attempt++)
+            {
+                // Mono's HttpSelfHostServer now and then fails to open (see README): start it again
+                var start = new ProcessStartInfo("mono", "MTSCRAWEBAPI_Host.exe") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+                Process process = Process.Start(start);
+                if (process.StandardOutput.ReadLine() == "Host Started At:http://localhost:9000")
+                    host = process;
+                else
+                    process.WaitForExit();
+            }
+            Assert.NotNull(host);
             try
             {
-                for (int i = 0; i < 100 && !output.ToString().Contains("Host Started At:"); i++)
-                    Thread.Sleep(100);
-                Assert.Equal("Host Started At:http://localhost:9017" + Environment.NewLine, output.ToString());
-
-                var client = new HttpClient { BaseAddress = new Uri("http://localhost:9017/api/GARRIRIOHost/") };
+                var client = new HttpClient { BaseAddress = new Uri("http://localhost:9000/api/GARRIRIOHost/") };
                 var request = new HttpRequestMessage(HttpMethod.Get, "CheckHealth/1");
                 request.Headers.Add("Origin", "http://pos.example");
                 var response = client.SendAsync(request).Result;
@@ -53,8 +48,8 @@ namespace Tests
             }
             finally
             {
-                input.Closed.Set();
-                host.Join();
+                host.StandardInput.WriteLine();
+                host.WaitForExit();
             }
         }
     }
