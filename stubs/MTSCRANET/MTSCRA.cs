@@ -22,9 +22,9 @@ namespace MTSCRANET
         // UserSelectionRequest (the labels, each ended by 00), ARQC or TransactionResult (TLV, after a 2-byte length)
         public event Action<string, byte[]> OnEMVMessage;
 
-        public const byte TRANSACTION_APPROVED = 0x00;
-        public const byte TRANSACTION_DECLINED = 0x01;
-        public const byte TRANSACTION_CANCELLED = 0x02;
+        private const byte TRANSACTION_APPROVED = 0x00;
+        private const byte TRANSACTION_DECLINED = 0x01;
+        private const byte TRANSACTION_CANCELLED = 0x02;
 
         private MTConnectionType m_ConnectionType;
         private MTDeviceType m_DeviceType;
