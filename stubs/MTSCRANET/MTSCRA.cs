@@ -187,7 +187,7 @@ namespace MTSCRANET
                 if (m_SPIIndex < m_SPIData.Length)
                     return; // still handing over the last card
                 // The card data waits in the SPI buffer (01, its length, 02, the data) and the reader notifies that it has data
-                m_SPIData = new byte[] { 0x01, (byte)((card.Length + 1) >> 8), (byte)(card.Length + 1), 0x02 }.Concat(card).ToArray();
+                m_SPIData = new byte[] { 0x01 }.Concat(getLengthHeader(new byte[] { 0x02 }.Concat(card).ToArray())).ToArray();
                 m_SPIIndex = 0;
                 if (OnDeviceExtendedResponse != null)
                     OnDeviceExtendedResponse("050000020002");
