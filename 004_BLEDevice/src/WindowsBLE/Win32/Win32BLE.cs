@@ -11,7 +11,7 @@ namespace FENLAFEN.Win32.Win32BLE
 
 	internal enum BthLeGattDescriptorType
 	{
-		ClientCharacteristicConfiguration = 1
+		ClientCharacteristicConfiguration = 2
 	}
 
 	// Passed as the flags of BluetoothGATTSetDescriptorValue when the plain write fails.
