@@ -46,7 +46,9 @@ namespace Tests
         {
             Attach("USB", "EMV2", CARD + "\nMASTERCARD");
             Parse(await Post("RequestSmartCard", Transaction("EMV2")), "ARQC");
-            var result = Parse(await Post("RequestSendAcquirerResponse", new { DeviceID = "EMV2", WaitTime = 5, DeviceSerialNumber = "EMV2", ApprovalStatus = 1 }), "TransactionResult");
+            // two scripts of 127 bytes: issuer response data over 255 bytes
+            var result = Parse(await Post("RequestSendAcquirerResponse", new { DeviceID = "EMV2", WaitTime = 5, DeviceSerialNumber = "EMV2", ApprovalStatus = 1,
+                IssuerAuthenticationData = "0102030405060708", IssuerScriptTemplate1 = new string('0', 254), IssuerScriptTemplate2 = new string('0', 254) }), "TransactionResult");
             Assert.Equal("01", Tag(result, "DFDF1A"));
 
             Attach("USB", "EMV2", CARD + "\nA|B");

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -105,6 +106,19 @@ namespace Tests
             await Post("RequestSendCommand", new { DeviceID = "Gone", WaitTime = 5, Command = "00" });
             await Post("ReleaseDevice", null, HttpStatusCode.NoContent);
             Assert.Equal("Device not found: Gone", await Fault("RequestSendCommand", new { DeviceID = "Gone", WaitTime = 5, Command = "00" }));
+        }
+
+        [Fact]
+        public void ServiceHostExposesTheServiceContract()
+        {
+            Attach("BLE", "W1");
+            using (var host = new ServiceHost(typeof(MTSCRAService), new Uri("http://localhost:9011/MTSCRA")))
+            {
+                host.AddServiceEndpoint(typeof(IMTSCRA), new BasicHttpBinding(), "");
+                host.Open();
+                IMTSCRA service = new ChannelFactory<IMTSCRA>(new BasicHttpBinding(), "http://localhost:9011/MTSCRA").CreateChannel();
+                Assert.Contains(service.RequestDeviceList(new RequestDeviceListRequest { ConnectionType = FENLAFEN.MTConnectionType.BLE }).DeviceList, device => device.Key == "W1");
+            }
         }
 
         [Fact]

@@ -231,6 +231,7 @@ namespace GARRIRIO.WEBAPI
                             }
                             else
                             {
+                                m_spiDataReceived = null;
                                 requestSPIData(5);
                             }
                         }

@@ -49,7 +49,7 @@ namespace GARRIRIO.WEBAPI
     /// <summary>
     /// This class implements the service.
     /// </summary>
-    public class MTSCRAService
+    public class MTSCRAService : IMTSCRA
     {
         private BLL m_BLL = new BLL(); 
         private MTSCRACommon m_MTSCRACommon = new MTSCRACommon();

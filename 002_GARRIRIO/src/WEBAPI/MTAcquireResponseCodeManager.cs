@@ -214,7 +214,7 @@ namespace GARRIRIO.WEBAPI
                 index += serialLen;
 
                 encData[index++] = 0xFA;
-                int messageLen = Convert.ToByte(data.Length);
+                int messageLen = data.Length;
 
                 encData[index++] = 0x82;
                 encData[index++] = (byte)((messageLen >> 8) & 0x00FF);
@@ -273,7 +273,7 @@ namespace GARRIRIO.WEBAPI
             try
             {
                 byte[] issuerResponseData = ConstructIssuerResponseData(issuerRespCode, issuerAuthenciationData, issuerScriptTag71, issuerScriptTag72);
-                sendData = ConstructAcquireResponseCommand(null, issuerResponseData, deviceSerialNumber, isZeroPadding, true);                
+                sendData = ConstructAcquireResponseCommand(ksn, issuerResponseData, deviceSerialNumber, isZeroPadding, true);                
             }
             catch (Exception e)
             {
