@@ -109,7 +109,7 @@ public class FenveTix:IFenveTix
                 len = (EMVDatBytes[0] << 8) + EMVDatBytes[1];
                 start = 2;
                 //When Header is included, the stated length must not exceed the data
-                if (len > EMVDatBytes.Length)
+                if (len > EMVDatBytes.Length - start)
                     throw new Exception("Invalid Length");
             }
             else
@@ -153,7 +153,7 @@ public class FenveTix:IFenveTix
                 int len = 0;
 
                 byte temp;
-                temp = RawEMVData[3];
+                temp = RawEMVData.Length > 3 ? RawEMVData[3] : (byte)0;
 
                 _RawEMVData = RawEMVData;
                 #region parse
