@@ -125,6 +125,11 @@ namespace FENLAFEN.WindowsBLE
 		}
 		protected virtual void Dispose(bool bDisposing)
 		{
+			if (m_hGattNotificationEvent != IntPtr.Zero)
+			{
+				BluetoothGATTUnregisterEvent(m_hGattNotificationEvent, 0);
+				m_hGattNotificationEvent = IntPtr.Zero;
+			}
 			if (m_hGattService != null)
 			{
 				if (m_hGattService.IsInvalid == false)
@@ -410,9 +415,9 @@ namespace FENLAFEN.WindowsBLE
 
 		private void SetState(bool state)
 		{
+			this.m_state = state;
 			if (m_stateChangedEventHandler != null)
 			{
-				this.m_state = state;
 				m_stateChangedEventHandler.Invoke(m_state);
 			}
 		}
@@ -755,9 +760,10 @@ namespace FENLAFEN.WindowsBLE
 					IntPtr pinstanceid = charValueBuffer + Marshal.SizeOf(typeof(System.UInt32));
 					Marshal.Copy(data, 0, pinstanceid, consizeInstance);
 
-					if (checkSafeFileHandle(m_hGattService))
+					SafeFileHandle hGattService = m_hGattService;
+					if (checkSafeFileHandle(hGattService))
 					{
-						uint nResult = BluetoothGATTSetCharacteristicValue(m_hGattService,
+						uint nResult = BluetoothGATTSetCharacteristicValue(hGattService,
 							ref characteristic,
 							charValueBuffer,
 							0,
