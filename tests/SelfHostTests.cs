@@ -13,7 +13,7 @@ namespace Tests
         [Fact]
         public void ServesGARRIRIOHostWithCors()
         {
-            string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../003_MTSCRAWEBAPIHost/src/MTSCRAWEBAPI_Host/bin/Debug/net48"));
+            string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../MTSCRAWEBAPI_Host/bin/Debug/net48"));
             Process host = null;
             for (int attempt = 0; attempt < 3 && host == null; attempt++)
             {

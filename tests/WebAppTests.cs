@@ -13,7 +13,7 @@ namespace Tests
         [Fact]
         public void ServesTheApiThroughNginx()
         {
-            string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_GARRIRIO/src/GARRIRIO/WEBAPI"));
+            string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../GARRIRIO.WEBAPI"));
             Process webApp = Process.Start(new ProcessStartInfo("sh", Path.Combine(folder, "run-webapp.sh")) { UseShellExecute = false });
             try
             {
