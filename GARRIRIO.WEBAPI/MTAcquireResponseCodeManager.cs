@@ -23,7 +23,7 @@ namespace GARRIRIO.WEBAPI
             byte[] issuerResponseData = null;
             byte MTACQUIRE_APPROVED_STATUS1 = 0x30;
             byte MTACQUIRE_APPROVED_STATUS2 = 0x35;
-            byte MTACQUIRE_REQ_FGURTER_CMNICATION = 0x33;
+            byte MTACQUIRE_REQ_FURTHER_COMMUNICATION = 0x33;
 
             try
             {
@@ -93,7 +93,7 @@ namespace GARRIRIO.WEBAPI
                 else if (issuerRespCode == 0x02)
                 {
                     issuerResponseData[index++] = 0x5A;
-                    issuerResponseData[index++] = MTACQUIRE_REQ_FGURTER_CMNICATION;
+                    issuerResponseData[index++] = MTACQUIRE_REQ_FURTHER_COMMUNICATION;
                 }
                 else
                 {

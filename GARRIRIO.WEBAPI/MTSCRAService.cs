@@ -74,26 +74,26 @@ namespace GARRIRIO.WEBAPI
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }                
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
 
             return Response;
@@ -109,20 +109,20 @@ namespace GARRIRIO.WEBAPI
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
         }
 
@@ -139,26 +139,26 @@ namespace GARRIRIO.WEBAPI
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             return Response;
         }
@@ -179,32 +179,32 @@ namespace GARRIRIO.WEBAPI
                     }
                     else
                     {
-                        MTSCRAException Exception = new MTSCRAException();
-                        throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter. DeviceSerialNumber is required", new FaultCode(Convert.ToString(101)));
+                        MTSCRAException fault = new MTSCRAException();
+                        throw new FaultException<MTSCRAException>(fault, "Invalid Parameter. DeviceSerialNumber is required", new FaultCode(Convert.ToString(101)));
                     }
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
 
             return Response;
@@ -223,26 +223,26 @@ namespace GARRIRIO.WEBAPI
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             return Response;
         }
@@ -260,26 +260,26 @@ namespace GARRIRIO.WEBAPI
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             return Response;
         }
@@ -298,32 +298,32 @@ namespace GARRIRIO.WEBAPI
                     }
                     else
                     {
-                        MTSCRAException Exception = new MTSCRAException();
-                        throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter, Missing Command", new FaultCode(Convert.ToString(101)));
+                        MTSCRAException fault = new MTSCRAException();
+                        throw new FaultException<MTSCRAException>(fault, "Invalid Parameter, Missing Command", new FaultCode(Convert.ToString(101)));
                     }
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             return Response;
         }
@@ -342,32 +342,32 @@ namespace GARRIRIO.WEBAPI
                     }
                     else
                     {
-                        MTSCRAException Exception = new MTSCRAException();
-                        throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter, Missing Command", new FaultCode(Convert.ToString(101)));
+                        MTSCRAException fault = new MTSCRAException();
+                        throw new FaultException<MTSCRAException>(fault, "Invalid Parameter, Missing Command", new FaultCode(Convert.ToString(101)));
                     }
                 }
                 else
                 {
-                    MTSCRAException Exception = new MTSCRAException();
-                    throw new FaultException<MTSCRAException>(Exception, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
+                    MTSCRAException fault = new MTSCRAException();
+                    throw new FaultException<MTSCRAException>(fault, "Invalid Parameter", new FaultCode(Convert.ToString(101)));
                 }
             }
             catch (MTSCRACommon.MTSCRAFaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                TaxPPSCRAException.AdditionalData = e.AdditionalData;
-                TaxPPSCRAException.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, e.Code);
+                MTSCRAException fault = new MTSCRAException();
+                fault.AdditionalData = e.AdditionalData;
+                fault.TransactionUTCTimestamp = e.TransactionUTCTimestamp;
+                throw new FaultException<MTSCRAException>(fault, e.Message, e.Code);
             }
             catch (FaultException e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             catch (Exception e)
             {
-                MTSCRAException TaxPPSCRAException = new MTSCRAException();
-                throw new FaultException<MTSCRAException>(TaxPPSCRAException, e.Message, new FaultCode(Convert.ToString(101)));
+                MTSCRAException fault = new MTSCRAException();
+                throw new FaultException<MTSCRAException>(fault, e.Message, new FaultCode(Convert.ToString(101)));
             }
             return Response;
         }

@@ -8,7 +8,7 @@ namespace FENLAFEN.Win32
 	// setupapi.dll, kernel32.dll and BluetoothApis.dll, as Windows declares them: these exist only on Windows.
 	internal class Win32Device
 	{
-		internal const int MAXIMUM_ALLOWED = 0x02000000;
+		internal const int DN_DEVICE_DISCONNECTED = 0x02000000;
 
 		[Flags]
 		internal enum DIGCF : uint

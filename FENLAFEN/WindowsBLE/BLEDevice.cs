@@ -103,7 +103,7 @@ namespace FENLAFEN.WindowsBLE
 
 		public BthLeGattEventCallback m_gattNotificationEventCallBack;
 
-		private nint m_hGattNotificationEvent = IntPtr.Zero;
+		private IntPtr m_hGattNotificationEvent = IntPtr.Zero;
 
 		protected Action<bool> m_stateChangedEventHandler;
 		protected Action<byte[]> m_cardDataReceivedEventHandler;
@@ -400,7 +400,7 @@ namespace FENLAFEN.WindowsBLE
 					// Check device is still present.
 					FENLAFEN.Win32.Win32Device.DevPropKey key = FENLAFEN.Win32.Win32Device.DEVPKEY_Device_Node_Status;
 					if ((FENLAFEN.Win32.Win32DeviceHelper.GetDevicePropertyInt(hDevList, ref bluetoothDevInfoData, ref key) &
-					MAXIMUM_ALLOWED) != MAXIMUM_ALLOWED)
+					DN_DEVICE_DISCONNECTED) != DN_DEVICE_DISCONNECTED)
 					{
 						retVal = true;
 					}
@@ -692,10 +692,10 @@ namespace FENLAFEN.WindowsBLE
 
 						BthLeGattCharacteristicValue currentCharValue = (BthLeGattCharacteristicValue)Marshal.PtrToStructure(charValuesBuffer, typeof(BthLeGattCharacteristicValue));
 
-						UInt16 consizeInstance = (UInt16)currentCharValue.DataSize;
+						UInt16 dataSize = (UInt16)currentCharValue.DataSize;
 
-						bRet = new byte[consizeInstance];
-						Array.Copy(currentCharValue.Data, 0, bRet, 0, consizeInstance);	
+						bRet = new byte[dataSize];
+						Array.Copy(currentCharValue.Data, 0, bRet, 0, dataSize);	
 					}
 					finally
 					{
@@ -750,15 +750,15 @@ namespace FENLAFEN.WindowsBLE
 
 			if ((data != null) && (data.Length > 0))
 			{
-				int consizeInstance = data.Length; 
+				int dataSize = data.Length; 
 
-				IntPtr charValueBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(System.UInt32)) + consizeInstance);
+				IntPtr charValueBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(System.UInt32)) + dataSize);
 				try
 				{
-					Marshal.WriteInt32(charValueBuffer, consizeInstance);
+					Marshal.WriteInt32(charValueBuffer, dataSize);
 
-					IntPtr pinstanceid = charValueBuffer + Marshal.SizeOf(typeof(System.UInt32));
-					Marshal.Copy(data, 0, pinstanceid, consizeInstance);
+					IntPtr pData = charValueBuffer + Marshal.SizeOf(typeof(System.UInt32));
+					Marshal.Copy(data, 0, pData, dataSize);
 
 					SafeFileHandle hGattService = m_hGattService;
 					if (checkSafeFileHandle(hGattService))
@@ -816,11 +816,11 @@ namespace FENLAFEN.WindowsBLE
 				if (lpDataValue != IntPtr.Zero)
 				{
 					BthLeGattCharacteristicValue value = (BthLeGattCharacteristicValue)Marshal.PtrToStructure(lpDataValue, typeof(BthLeGattCharacteristicValue));
-					byte[] value1 = value.Data;
+					byte[] data = value.Data;
 
-					if (m_notificationReceivedEventHandler != null && value1 != null && value1.Length > 0)
+					if (m_notificationReceivedEventHandler != null && data != null && data.Length > 0)
 					{
-						m_notificationReceivedEventHandler.Invoke(value1);
+						m_notificationReceivedEventHandler.Invoke(data);
 					}
 				}
 			}

@@ -8,11 +8,11 @@ namespace GARRIRIO.WEBAPI.Controllers
     {
         private MTSCRAService m_Service = new MTSCRAService();
 
-        private MTSCRACommon m_MTPPSCRACommon = new MTSCRACommon();
+        private MTSCRACommon m_MTSCRACommon = new MTSCRACommon();
 
         public GARRIRIOController()
         {
-            m_MTPPSCRACommon.debugMessage("MTSCRAController");
+            m_MTSCRACommon.debugMessage("MTSCRAController");
         }
 
         [HttpPost]
