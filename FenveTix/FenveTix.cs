@@ -146,14 +146,10 @@ public class FenveTix:IFenveTix
                 int Nbytes = 0;
                 string LengthString = null;
                 byte[] Value = null;
-                int wholetlv = RawEMVData.Length;
                 int MaskResult = 0;
 
                 int i = 0;
                 int len = 0;
-
-                byte temp;
-                temp = RawEMVData.Length > 3 ? RawEMVData[3] : (byte)0;
 
                 _RawEMVData = RawEMVData;
                 #region parse
@@ -519,7 +515,7 @@ public class FenveTix:IFenveTix
                     byte[] fallback = this.getValueForTag(_TAG_MSR_FALLBACK_INDICATOR);
                     if (fallback != null)
                     {
-                        isFallback = fallback[0] == 1 ? true : false;
+                        isFallback = fallback[0] == 1;
                     }
                 }
             }

@@ -244,7 +244,7 @@ namespace GARRIRIO.WEBAPI
         protected void requestSPIData(int length)
         {
             m_MTSCRACommon.debugMessage("+ requestSPIData");
-            var requestSPIDataTask = Task.Factory.StartNew(async param =>
+            Task.Factory.StartNew(async param =>
             {
                 await Task.Delay(50);
                 writeSPIData(length);
@@ -266,7 +266,7 @@ namespace GARRIRIO.WEBAPI
                     m_spiDataRequestPending = true;
                     string reqData = cmd + length + data;
                                    
-                   int result = m_MTSCRA.sendExtendedCommand(reqData);
+                   m_MTSCRA.sendExtendedCommand(reqData);
                 }
             }
             m_MTSCRACommon.debugMessage("- writeSPIData");
